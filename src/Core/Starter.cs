@@ -20,51 +20,51 @@ public static class Starter
     static readonly (int Group, string Art, string Text)[] Suggestions =
     {
         // far
-        (Kind.Small, "far", "Look at something far away, across the room or out of a window, until the timer ends."),
-        (Kind.Small, "far", "Find the most distant thing you can see and let your eyes rest on it."),
+        (Kind.Eye, "far", "Look at something far away, across the room or out of a window, until the timer ends."),
+        (Kind.Eye, "far", "Find the most distant thing you can see and let your eyes rest on it."),
         // blink
-        (Kind.Small, "blink", "Blink slowly ten times, closing your eyes fully each time."),
-        (Kind.Small, "blink", "Close your eyes and keep them closed until the timer ends."),
-        (Kind.Small, "palm", "Rub your palms together until they are warm, then cup them lightly over your closed eyes."),
+        (Kind.Eye, "blink", "Blink slowly ten times, closing your eyes fully each time."),
+        (Kind.Eye, "blink", "Close your eyes and keep them closed until the timer ends."),
+        (Kind.Eye, "palm", "Rub your palms together until they are warm, then cup them lightly over your closed eyes."),
         // roll
-        (Kind.Small, "roll", "Without moving your head, look slowly up, down, left and right."),
-        (Kind.Small, "roll", "Trace a slow, wide circle with your eyes, once each way."),
+        (Kind.Eye, "roll", "Without moving your head, look slowly up, down, left and right."),
+        (Kind.Eye, "roll", "Trace a slow, wide circle with your eyes, once each way."),
         // extras
-        (Kind.Small, "far", "Look out of the nearest window and pick out three things you had not noticed before."),
-        (Kind.Small, "near", "Hold a finger a hand's length away. Look at it, then at something far away, and back, a few times."),
-        (Kind.Small, "blink", "Let your eyes go soft and unfocused for a moment, then blink a few times."),
-        (Kind.Small, "far", "Turn away from the screen and look at the far corner of the room."),
-        (Kind.Small, "palm", "Close your eyes and let your face, jaw and forehead relax."),
+        (Kind.Eye, "far", "Look out of the nearest window and pick out three things you had not noticed before."),
+        (Kind.Eye, "near", "Hold a finger a hand's length away. Look at it, then at something far away, and back, a few times."),
+        (Kind.Eye, "blink", "Let your eyes go soft and unfocused for a moment, then blink a few times."),
+        (Kind.Eye, "far", "Turn away from the screen and look at the far corner of the room."),
+        (Kind.Eye, "palm", "Close your eyes and let your face, jaw and forehead relax."),
         // stand
-        (Kind.Long, "stand", "Stand up and reach both arms overhead, as tall as is comfortable."),
-        (Kind.Long, "neck", "Let your head tip gently towards one shoulder, pause, then towards the other."),
-        (Kind.Long, "neck", "Lower your chin slowly towards your chest, then lift it again."),
-        (Kind.Long, "shoulders", "Roll your shoulders slowly backwards five times, then forwards five times."),
-        (Kind.Long, "shoulders", "Lift your shoulders towards your ears, hold for a moment, and let them drop."),
-        (Kind.Long, "wrist", "Stretch your fingers wide, then make a loose fist. Repeat a few times."),
-        (Kind.Long, "wrist", "Circle your wrists slowly, a few times each way."),
+        (Kind.Short, "stand", "Stand up and reach both arms overhead, as tall as is comfortable."),
+        (Kind.Short, "neck", "Let your head tip gently towards one shoulder, pause, then towards the other."),
+        (Kind.Short, "neck", "Lower your chin slowly towards your chest, then lift it again."),
+        (Kind.Short, "shoulders", "Roll your shoulders slowly backwards five times, then forwards five times."),
+        (Kind.Short, "shoulders", "Lift your shoulders towards your ears, hold for a moment, and let them drop."),
+        (Kind.Short, "wrist", "Stretch your fingers wide, then make a loose fist. Repeat a few times."),
+        (Kind.Short, "wrist", "Circle your wrists slowly, a few times each way."),
         // walk
-        (Kind.Long, "walk", "Walk to another room and back."),
-        (Kind.Long, "walk", "Take a short walk. If you can, step outside for a minute."),
-        (Kind.Long, "water", "Fetch a glass of water and drink it away from the desk."),
-        (Kind.Long, "stand", "Stand up, clasp your hands behind your back and gently open your chest."),
-        (Kind.Long, "stand", "Stand and rise slowly onto your toes, then lower again, ten times."),
+        (Kind.Short, "walk", "Walk to another room and back."),
+        (Kind.Short, "walk", "Take a short walk. If you can, step outside for a minute."),
+        (Kind.Short, "water", "Fetch a glass of water and drink it away from the desk."),
+        (Kind.Short, "stand", "Stand up, clasp your hands behind your back and gently open your chest."),
+        (Kind.Short, "stand", "Stand and rise slowly onto your toes, then lower again, ten times."),
         // posture
-        (Kind.Long, "posture", "Sit back, put both feet flat on the floor and let your shoulders settle."),
-        (Kind.Long, "posture", "Check how you are sitting: screen at eye level, back supported, shoulders loose."),
-        (Kind.Long, "walk", "Climb a flight of stairs, or walk the length of the corridor."),
-        (Kind.Long, "stand", "Stand, reach one arm overhead and lean gently to the side. Change sides."),
-        (Kind.Long, "water", "Top up your water and take a few slow sips."),
-        (Kind.Long, "wrist", "Shake your hands out loosely for a few seconds."),
+        (Kind.Short, "posture", "Sit back, put both feet flat on the floor and let your shoulders settle."),
+        (Kind.Short, "posture", "Check how you are sitting: screen at eye level, back supported, shoulders loose."),
+        (Kind.Short, "walk", "Climb a flight of stairs, or walk the length of the corridor."),
+        (Kind.Short, "stand", "Stand, reach one arm overhead and lean gently to the side. Change sides."),
+        (Kind.Short, "water", "Top up your water and take a few slow sips."),
+        (Kind.Short, "wrist", "Shake your hands out loosely for a few seconds."),
         // breathe
-        (Kind.Rest, "breathe", "Breathe in slowly for four counts, and out for six. Repeat until the timer ends."),
-        (Kind.Rest, "breathe", "Box breathing: in for four, hold for four, out for four, hold for four."),
-        (Kind.Rest, "breathe", "Take five slow breaths, each a little deeper than the last."),
-        (Kind.Rest, "breathe", "Breathe in through your nose, and let the breath out slowly as if through a straw."),
-        (Kind.Rest, "breathe", "Rest a hand on your stomach and feel it rise and fall for a few breaths."),
-        (Kind.Rest, "breathe", "Follow the circle: breathe in as it grows, out as it shrinks."),
-        (Kind.Rest, "breathe", "Take one long, slow breath in, and sigh it out. Twice more."),
-        (Kind.Rest, "breathe", "Sit back, drop your shoulders, and count ten unhurried breaths."),
+        (Kind.Long, "breathe", "Breathe in slowly for four counts, and out for six. Repeat until the timer ends."),
+        (Kind.Long, "breathe", "Box breathing: in for four, hold for four, out for four, hold for four."),
+        (Kind.Long, "breathe", "Take five slow breaths, each a little deeper than the last."),
+        (Kind.Long, "breathe", "Breathe in through your nose, and let the breath out slowly as if through a straw."),
+        (Kind.Long, "breathe", "Rest a hand on your stomach and feel it rise and fall for a few breaths."),
+        (Kind.Long, "breathe", "Follow the circle: breathe in as it grows, out as it shrinks."),
+        (Kind.Long, "breathe", "Take one long, slow breath in, and sigh it out. Twice more."),
+        (Kind.Long, "breathe", "Sit back, drop your shoulders, and count ten unhurried breaths."),
     };
 
     /// <summary>
@@ -83,25 +83,25 @@ public static class Starter
         var deadline = new Profile { Name = "Deadline", LongAfter = 4 };
         // Each slot is replaced with a fresh BreakCfg, so any field not set here takes BreakCfg's
         // defaults, not Normal's values.
-        deadline.Breaks[0] = new BreakCfg { IntervalMin = 30, LengthSec = 20, Style = Style.Overlay };
+        deadline.Breaks[0] = new BreakCfg { IntervalMin = 30, LengthSec = 20, Style = Look.Overlay };
         // 75 minutes is the hour and a quarter; 180 seconds is three minutes.
-        deadline.Breaks[1] = new BreakCfg { IntervalMin = 75, LengthSec = 180, Style = Style.Overlay, HeadsUpSec = 30 };
+        deadline.Breaks[1] = new BreakCfg { IntervalMin = 75, LengthSec = 180, Style = Look.Overlay, HeadsUpSec = 30 };
         // No IntervalMin is set; how often this break comes is left to LongAfter = 4 on the
         // profile. 600 seconds is ten minutes.
-        deadline.Breaks[2] = new BreakCfg { LengthSec = 600, Style = Style.Page, HeadsUpSec = 30 };
+        deadline.Breaks[2] = new BreakCfg { LengthSec = 600, Style = Look.Full, HeadsUpSec = 30 };
 
         // LongAfter = 2 against Deadline's 4, so the contrast carries through to the third break
         // as well.
         var relaxed = new Profile { Name = "Relaxed", LongAfter = 2 };
         // Thirty seconds per short break, against Deadline's twenty.
-        relaxed.Breaks[0] = new BreakCfg { IntervalMin = 20, LengthSec = 30, Style = Style.Overlay };
-        // 420 seconds is seven minutes; Strictness.Warn on this and the next break is what makes
+        relaxed.Breaks[0] = new BreakCfg { IntervalMin = 20, LengthSec = 30, Style = Look.Overlay };
+        // 420 seconds is seven minutes; Strictness.Gentle on this and the next break is what makes
         // them only warn.
-        relaxed.Breaks[1] = new BreakCfg { IntervalMin = 40, LengthSec = 420, Style = Style.FullScreen,
-                                            Strictness = Strictness.Warn, HeadsUpSec = 30 };
+        relaxed.Breaks[1] = new BreakCfg { IntervalMin = 40, LengthSec = 420, Style = Look.Full,
+                                            Strictness = Strictness.Gentle, HeadsUpSec = 30 };
         // 1200 seconds is the twenty minute rest.
-        relaxed.Breaks[2] = new BreakCfg { LengthSec = 1200, Style = Style.FullScreen,
-                                            Strictness = Strictness.Warn, HeadsUpSec = 30 };
+        relaxed.Breaks[2] = new BreakCfg { LengthSec = 1200, Style = Look.Full,
+                                            Strictness = Strictness.Gentle, HeadsUpSec = 30 };
 
         // Normal first, then Deadline, then Relaxed; Seed saves them in this order.
         return new List<Profile> { normal, deadline, relaxed };
