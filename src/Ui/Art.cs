@@ -23,8 +23,9 @@ public static class Art
     /// below uses canvas units and the size argument only scales the result. An unknown key falls
     /// through to the breathing circle.
     /// </summary>
-    public static FrameworkElement Draw(string key, double size, Brush ink, bool animate = false)
+    public static FrameworkElement Draw(string key, double size, Brush? ink = null, bool animate = false)
     {
+        ink ??= Kit.Fg;
         // The explicit 120x120 size is what the Viewbox scales from; without it the canvas
         // measures as zero and nothing would show.
         var c = new Canvas { Width = 120, Height = 120 };

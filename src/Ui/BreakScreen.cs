@@ -129,7 +129,7 @@ public sealed class BreakScreen : Window
 
         SourceInitialized += (_, _) =>
         {
-            BreakUi.NoFocus(this, setDpi: true);
+            BreakUi.NoFocus(this, topmost: true);
             // Flag 20 combines SWP_NOZORDER and SWP_NOACTIVATE. The window covers the monitor's
             // bounds in device pixels without being raised or taking focus.
             Native.SetWindowPos(new System.Windows.Interop.WindowInteropHelper(this).Handle, 0, _bounds.Left, _bounds.Top,
@@ -149,7 +149,7 @@ public sealed class BreakScreen : Window
         // Screens on other monitors have no tip or art elements to fill.
         if (!_main) return;
         _tip.Text = e.Tip?.Text ?? "Step away from the screen until the timer ends.";
-        _art.Child = Art.Draw(e.Tip?.Art ?? "stand", 150, Sky, motion: true);
+        _art.Child = Art.Draw(e.Tip?.Art ?? "stand", 150, Sky, animate: true);
     }
 
     public void Refresh(Engine e)

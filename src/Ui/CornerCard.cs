@@ -61,9 +61,9 @@ public sealed class CornerCard : Window
         };
         Content = frame;
 
-        // No-focus and DPI handling are set once the native handle exists, before the card is
+        // The no-focus and topmost styles are set once the native handle exists, before the card is
         // first shown.
-        SourceInitialized += (_, _) => BreakUi.NoFocus(this, setDpi: true);
+        SourceInitialized += (_, _) => BreakUi.NoFocus(this, topmost: true);
         // Any change in size moves the other cards, because each card's height follows its
         // content.
         Loaded += (_, _) => BreakUi.Restack();
@@ -194,7 +194,7 @@ public sealed class CornerCard : Window
         // Only the break card has art and a tip line; for the other modes this call does nothing.
         if (_mode != ModeBreak) return;
         _text.Text = e.Tip?.Text ?? "Look away from the screen until the timer ends.";
-        _art.Child = Art.Draw(e.Tip?.Art ?? "far", 54, Kit.Accent, motion: true);  // moving while they work, so the eye catches it
+        _art.Child = Art.Draw(e.Tip?.Art ?? "far", 54, Kit.Accent, animate: true);  // moving while they work, so the eye catches it
     }
 
     public void Refresh(Engine e)

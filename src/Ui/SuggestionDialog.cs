@@ -34,11 +34,11 @@ public sealed class SuggestionDialog : Dialog
             var all = Art.All.ToList();
             // A file not found in Art.All gives index -1, which is raised to 0, so the first
             // picture is shown as selected.
-            picker.SetOptions(all.Select(a => (a.Name, (System.Windows.Media.Brush?)null)), Math.Max(0, all.FindIndex(a => a.File == art)));
+            picker.SetOptions(all.Select(a => (a.Label, (System.Windows.Media.Brush?)null)), Math.Max(0, all.FindIndex(a => a.Key == art)));
         });
         picker.Chosen += i =>
         {
-            art = Art.All[i].File;
+            art = Art.All[i].Key;
             // The preview is drawn in the accent colour only once a picture is picked; the first
             // preview uses Draw's default colour.
             preview.Child = Art.Draw(art, 60, Kit.Accent);
