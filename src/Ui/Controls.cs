@@ -140,7 +140,7 @@ public sealed class Picker : Border
             {
                 e.Handled = true;
                 _popup.IsOpen = false;
-                if (index != _selected) Pick(index);
+                Pick(index);
             };
             _list.Children.Add(item);
         }

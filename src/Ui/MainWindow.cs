@@ -10,7 +10,7 @@ public sealed class MainWindow : Window
 {
     readonly PageBase[] _pages = [new TodayPage(), new BreaksPage(), new RemindersPage(), new SuggestionsPage(),
                                   new HistoryPage(), new SettingsPage(), new LicencePage(), new AboutPage()];
-    readonly ListBox _side = new() { Width = 190, BorderThickness = new Thickness(0), Padding = new Thickness(0, 12, 0, 0) };
+    readonly ListBox _side = new() { Width = 190, IsTextSearchEnabled = false, BorderThickness = new Thickness(0), Padding = new Thickness(0, 12, 0, 0) };
     readonly ScrollViewer _host = new() { VerticalScrollBarVisibility = ScrollBarVisibility.Auto, Padding = new Thickness(28, 24, 28, 28) };
     PageBase _shown;
 
