@@ -33,15 +33,21 @@ sealed class Box : IDisposable
 
     public void Strictness(int s) => Edit(p => { foreach (var b in p.Breaks) b.Strictness = s; });
 
+    /// <summary>Starts the Engine again from its saved timer state with one figure changed, as after a quit.</summary>
+    public void Restart(string field, double value)
+    {
+        E.Save();
+        var st = Db.GetState<JsonObject>("engine")!;
+        st[field] = value;
+        Db.SetState("engine", st);
+        E.Restore();
+    }
+
     /// <summary>Brings the rest break due without waiting for its interval: the saved timer state says the rest
     /// interval is used up, as when the app was quit just as it fell due, and the next tick begins it.</summary>
     public void DueRest()
     {
-        E.Save();
-        var st = Db.GetState<JsonObject>("engine")!;
-        st["RestWork"] = 1e9;
-        Db.SetState("engine", st);
-        E.Restore();
+        Restart("RestWork", 1e9);
         E.Tick();
     }
 

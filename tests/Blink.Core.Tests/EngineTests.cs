@@ -161,4 +161,83 @@ public class EngineTests
         Assert.Equal(Engine.Counting, box.E.Phase);
         Assert.Empty(box.Logged);
     }
+
+    [Fact]
+    public void Outside_working_hours_nothing_counts()
+    {
+        using var box = new Box();
+        var s = box.Db.LoadSettings();
+        (s.HoursOn, s.FromMin, s.ToMin) = (true, 0, 24 * 60);
+        s.Days = 127 & ~(1 << (((int)DateTime.Now.DayOfWeek + 6) % 7));    // every day but today
+        box.E.SaveSettings(s);
+        Thread.Sleep(20); box.E.Tick();
+        Assert.Equal(("off-hours", 0.0), (box.E.State, box.E.ActiveTodayMs));
+        s.Days = 127;
+        box.E.SaveSettings(s);
+        Thread.Sleep(20); box.E.Tick();
+        Assert.Equal("counting", box.E.State);
+        Assert.True(box.E.ActiveTodayMs > 0);
+    }
+
+    // Waits 16 s of real time: only a gap of more than 15 s between two ticks is taken as the machine having slept.
+    [Fact]
+    public void A_sleep_after_a_fifth_of_the_eye_interval_is_a_natural_eye_rest()
+    {
+        using var box = new Box();
+        box.Edit(p => (p.Breaks[Kind.Eye].IntervalMin, p.Breaks[Kind.Eye].LengthSec) = (1, 10));
+        box.Restart("EyeWork", 15_000);                          // a quarter of the eye interval worked
+        box.E.Tick();
+        Thread.Sleep(16_000);
+        box.E.Tick();
+        var row = Assert.Single(box.Logged);
+        Assert.Equal((Kind.Eye, Outcome.Natural), (row.Kind, row.Outcome));
+        Assert.Equal(60_000, box.E.EyeLeftMs);
+    }
+
+    [Fact]
+    public void Daily_limit_wind_down_and_weekly_summary_each_toast_once()
+    {
+        using var box = new Box();
+        // The weekly summary is first looked at a minute after the machine started; the wind-down names the minute.
+        Thread.Sleep((int)Math.Max(0, 61_000 - Environment.TickCount64));
+        if (DateTime.Now.Second > 57) Thread.Sleep(3000);
+        var now = DateTime.Now;
+        var s = box.Db.LoadSettings();
+        (s.LimitOn, s.LimitMin, s.WindDownOn, s.WindDownMin) = (true, 60, true, now.Hour * 60 + now.Minute);
+        box.Db.SaveSettings(s);
+        box.Db.SaveDay(Fmt.Day(now), 2 * 3_600_000, 0);        // read back at start
+        var monday = now.Date.AddDays(-(((int)now.DayOfWeek + 6) % 7) - 7);
+        box.Db.SaveDay(Fmt.Day(monday), 90 * 60_000, 0);
+        box.Db.AddBreak(monday.AddHours(10), Kind.Eye, Outcome.Taken, "Normal");
+        box.Db.AddBreak(monday.AddDays(6).AddHours(23), Kind.Short, Outcome.Skipped, "Normal");
+        box.Db.AddBreak(now, Kind.Short, Outcome.Skipped, "Normal");   // this week's: not in the summary
+        box.Db.SetState("summaryWeek", "2000-W01");
+        using var e = new Engine(box.Db);
+        var toasts = new List<(string, string)>();
+        e.Notify += (title, text) => toasts.Add((title, text));
+        e.Restore();
+        e.Tick(); e.Tick();
+        Assert.Equal([("Daily limit reached", "You have been active for 2 h 00 min today, the limit you set."),
+                      ("Time to wind down", $"It is {now:HH:mm}, the time you set for finishing up."),
+                      ("Your week with Blink", "Last week you kept 50% of your breaks (1 of 2) across 1 h 30 min of active time. 1 skipped.")],
+                     toasts);
+    }
+
+    [Fact]
+    public void Breaks_show_only_switched_on_suggestions_and_eye_rests_only_eye_ones()
+    {
+        using var box = new Box();
+        foreach (var t in box.Db.Suggestions()) box.Db.DeleteSuggestion(t.Id);
+        Suggestion eye = new() { Text = "Look far away" }, off = new() { Text = "Blink slowly", On = false },
+                   gone = new() { Text = "Palm your eyes" }, stretch = new() { Group = 1, Text = "Stretch" };
+        foreach (var t in new[] { eye, off, gone, stretch }) box.Db.SaveSuggestion(t);
+        box.Db.DeleteSuggestion(gone.Id);
+        for (int i = 0; i < 12; i++)
+        {
+            bool rest = i % 3 == 2;                              // two eye rests in a row, then a short break
+            box.E.BreakNow(rest ? Kind.Short : Kind.Eye);
+            Assert.Contains(box.E.Tip!.Id, rest ? [eye.Id, stretch.Id] : new[] { eye.Id });
+            box.E.Skip(false);
+        }
+    }
 }
