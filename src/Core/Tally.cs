@@ -23,7 +23,7 @@ public sealed class Tally
             case Outcome.Taken: Taken += n; break;
             case Outcome.Natural: Natural += n; break;
             case Outcome.Postponed: Postponed += n; break;
-            case Outcome.Skipped or Outcome.Emergency or Outcome.WorkedThrough: Skipped += n; break;
+            case var o when Outcome.Missed(o): Skipped += n; break;
         }
     }
 
