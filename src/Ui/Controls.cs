@@ -343,10 +343,7 @@ public sealed class Table : Border
 
         for (int r = 0; r < rows.Count; r++)
         {
-            _grid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
-            var rule = new Border { BorderBrush = Kit.Line, BorderThickness = new Thickness(0, 1, 0, 0) };
-            Grid.SetColumnSpan(rule, Math.Max(1, n));
-            Add(rule, r + 1, 0);
+            Rule(r + 1);
             for (int c = 0; c < n; c++)
             {
                 var text = c < rows[r].Length ? rows[r][c] : "";
@@ -356,15 +353,21 @@ public sealed class Table : Border
 
         if (rows.Count == 0 && emptyText != "")
         {
-            _grid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
-            var rule = new Border { BorderBrush = Kit.Line, BorderThickness = new Thickness(0, 1, 0, 0) };
-            Grid.SetColumnSpan(rule, Math.Max(1, n));
-            Add(rule, 1, 0);
+            Rule(1);
             var empty = Kit.T(emptyText, 12.5, Kit.Faint, false, true);
             empty.Margin = new Thickness(0, 8, 0, 2);
             Grid.SetColumnSpan(empty, Math.Max(1, n));
             Add(empty, 1, 0);
         }
+    }
+
+    /// <summary>A new row, with the rule across its top.</summary>
+    void Rule(int row)
+    {
+        _grid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+        var rule = new Border { BorderBrush = Kit.Line, BorderThickness = new Thickness(0, 1, 0, 0) };
+        Grid.SetColumnSpan(rule, Math.Max(1, _columns.Length));
+        Add(rule, row, 0);
     }
 
     TextBlock Cell(string text, int column, double size, Brush brush, bool bold, Thickness margin)

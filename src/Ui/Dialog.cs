@@ -59,6 +59,15 @@ public class Dialog : Window
         set => _frame.Child = value;
     }
 
+    /// <summary>A question's wrapped text, kept to a readable width.</summary>
+    static TextBlock Said(string text)
+    {
+        var said = Kit.T(text, 13, null, false, true);
+        said.MaxWidth = 420;
+        said.HorizontalAlignment = HorizontalAlignment.Left;
+        return said;
+    }
+
     /// <summary>
     /// Asks for a line of text. Returns it trimmed, or null when cancelled (Cancel, Esc or closing the window).
     /// Enter is OK; OK does nothing while the box is blank.
@@ -68,9 +77,7 @@ public class Dialog : Window
         var d = new Dialog { Title = title };
         string? result = null;
         var box = Ux.Input(value, 340);
-        var said = Kit.T(text, 13, null, false, true);
-        said.MaxWidth = 420;
-        said.HorizontalAlignment = HorizontalAlignment.Left;
+        var said = Said(text);
 
         void Ok()
         {
@@ -97,9 +104,7 @@ public class Dialog : Window
     {
         var d = new Dialog { Title = title };
         bool result = false;
-        var said = Kit.T(text, 13, null, false, true);
-        said.MaxWidth = 420;
-        said.HorizontalAlignment = HorizontalAlignment.Left;
+        var said = Said(text);
         var cancel = Kit.Btn("Cancel", d.Close);
         d.Body = Kit.Stack(18, said, Kit.Line_(8, Kit.Btn(yes, () => { result = true; d.Close(); }, accent: true), cancel));
         // The safe answer has the focus, so a stray Enter or Space does not confirm.
