@@ -40,6 +40,8 @@ public sealed class BreaksPage : PageBase
         // other pages or the tray.
         var key = App.Engine.Profile.Id + ":" + App.Engine.Profiles.Count;
         if (key == _key) return;
+        // Pending edits are read first, so the rebuild keeps fields not yet saved.
+        Read();
         // If the profile being edited was deleted elsewhere, edit the active one instead of a
         // stale copy.
         if (_key != "" && App.Engine.Profiles.All(p => p.Id != _edit.Id)) _edit = App.Engine.Profile.Clone();
