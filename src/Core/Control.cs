@@ -40,7 +40,7 @@ public static class Control
             // The id pairs a command with its reply; "N" gives 32 hex digits, a plain file name.
             var id = Guid.NewGuid().ToString("N");
             var file = Path.Combine(Paths.CommandDir, id + ".json");
-            var ask = Path.Combine(Paths.CommandDir, id + ".out");
+            var replyFile = Path.Combine(Paths.CommandDir, id + ".out");
 
             // Write under a temp name the listener does not claim, then rename into place: a half-written file is
             // never visible under a .json name.
@@ -53,13 +53,13 @@ public static class Control
             // Polls in 50 ms steps: the default 15000 ms gives at most 300 passes.
             for (var waited = 0; waited < timeoutMs; waited += 50)
             {
-                if (File.Exists(ask))
+                if (File.Exists(replyFile))
                 {
                     try
                     {
                         // Take the reply before deleting it.
-                        var reply = JsonSerializer.Deserialize<Reply>(File.ReadAllText(ask))!;
-                        File.Delete(ask);
+                        var reply = JsonSerializer.Deserialize<Reply>(File.ReadAllText(replyFile))!;
+                        File.Delete(replyFile);
                         return reply;
                     }
                     catch (IOException)

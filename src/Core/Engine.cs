@@ -117,9 +117,9 @@ public sealed class Engine : IDisposable
     {
         get
         {
-            bool on0 = C(Core.Kind.Short).On, on1 = C(Core.Kind.Long).On;
-            if (!on0 && !on1) return -1;
-            if (!on1 || (on0 && _shorts < Math.Max(1, Profile.LongAfter))) return Core.Kind.Short;
+            bool shortOn = C(Core.Kind.Short).On, longOn = C(Core.Kind.Long).On;
+            if (!shortOn && !longOn) return -1;
+            if (!longOn || (shortOn && _shorts < Math.Max(1, Profile.LongAfter))) return Core.Kind.Short;
             return Core.Kind.Long;
         }
     }
@@ -613,11 +613,11 @@ public sealed class Engine : IDisposable
         _pauseUntilV = 0; _pauseDay = "";
         Held = ""; _wasHeld = false;
         _toasts.Clear();
-        if (was) Log_(why);
+        if (was) LogStopped(why);
         Changed?.Invoke();
     }
 
-    private static void Log_(string why) => Core.Log.Write("Timers, reminders and break screens stopped: " + why);
+    private static void LogStopped(string why) => Core.Log.Write("Timers, reminders and break screens stopped: " + why);
 
     // ------------------------------------------------------------------- db io
 

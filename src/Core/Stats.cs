@@ -26,13 +26,13 @@ public static class Stats
     public static Dictionary<string, Tally[]> ByDay(Db db, string fromDay)
     {
         var result = new Dictionary<string, Tally[]>();
-        foreach (var (day, kind, due, kept) in db.CountsByDay(fromDay, null))
+        foreach (var (day, kind, outcome, n) in db.CountsByDay(fromDay, null))
         {
             // Kinds outside 0 to 2 have no slot in the three-element array and are skipped.
             if (kind < 0 || kind > 2) continue;
             // Only days with rows get an entry; a missing day means nothing was recorded for it.
             if (!result.TryGetValue(day, out var t)) result[day] = t = new[] { new Tally(), new Tally(), new Tally() };
-            t[kind].Add(due, kept);
+            t[kind].Add(outcome, n);
         }
         return result;
     }

@@ -74,8 +74,8 @@ public static class BreakUi
                 if (style == 0) { _card = CornerCard.ForBreak(e); _card.Show(); }
                 else
                 {
-                    var worked = Monitors();
-                    for (int i = 0; i < worked.Count; i++) { var w = new BreakScreen(e, style == 2, worked[i], i); Screens.Add(w); w.Show(); }
+                    var monitors = Monitors();
+                    for (int i = 0; i < monitors.Count; i++) { var w = new BreakScreen(e, style == 2, monitors[i], i); Screens.Add(w); w.Show(); }
                 }
             }
             // on breaks of a minute or longer, rotate the tip every half minute

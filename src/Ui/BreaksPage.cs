@@ -200,7 +200,7 @@ public sealed class BreaksPage : PageBase
         var looks = Kit.Pills([.. Look.Names.Select((n, i) => (n, i))], style, v => { style = v; });
         var strict = Kit.Pills([.. Strictness.Names.Select((n, i) => (n, i))], strictness, v => { strictness = v; });
 
-        var look = Kit.Stack(12,
+        var body = Kit.Stack(12,
             on,
             howLong,
             Kit.Line_(12, Kit.T("Appears as", 12.5, Kit.Dim), looks),
@@ -216,6 +216,6 @@ public sealed class BreaksPage : PageBase
             // The extra sentence depends on the short break's state when the page was built.
             default: hint = "The long break takes the place of the short one when its turn comes." + (_edit.Breaks[1].On ? "" : " With short breaks off, every break on that timer is a long one."); break;
         }
-        return Kit.Titled(Kind.Names[kind], Kit.Stack(12, look, Kit.T(hint, 12, Kit.Faint, italic: true)));
+        return Kit.Titled(Kind.Names[kind], Kit.Stack(12, body, Kit.T(hint, 12, Kit.Faint, italic: true)));
     }
 }

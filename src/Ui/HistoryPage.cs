@@ -93,35 +93,35 @@ public sealed class HistoryPage : PageBase
             var days = App.Data.Days(Fmt.Day(today.AddDays(-400)));
             // Tuple: per-day stats, the buckets for the chosen view (21 days or 12 weeks or
             // months), and per-hour due and skipped counts for 30 days.
-            return (recent, Stats.Buckets(recent, days, unit, unit == 0 ? 21 : 12, today), App.Data.ByHour(Fmt.Day(today.AddDays(-30))));
+            return (ByDay: recent, Buckets: Stats.Buckets(recent, days, unit, unit == 0 ? 21 : 12, today), ByHour: App.Data.ByHour(Fmt.Day(today.AddDays(-30))));
         }, r =>
         {
-            var all = Stats.Sum(r.Item2.Select(b => b.All));
+            var all = Stats.Sum(r.Buckets.Select(b => b.All));
             // With nothing due, a percentage would be meaningless, so a dash is shown instead.
             _kept.Set(all.Due == 0 ? "–" : $"{all.Pct:0}%", all.Due == 0 ? "nothing due in this view" : $"{all.Kept} of {all.Due} in this view",
                 all.Due > 0 && all.Pct >= goal ? Kit.Good : null);
 
-            var streak = Stats.Streak(r.Item1, goal, today);
+            var streak = Stats.Streak(r.ByDay, goal, today);
             _streak.Set(streak == 1 ? "1 day" : $"{streak} days", $"keeping {goal}% or more", streak > 0 ? Kit.Good : null);
 
-            var active = r.Item2.Sum(b => b.ActiveMs);
-            var worked = r.Item2.Count(b => b.ActiveMs > 0);
+            var active = r.Buckets.Sum(b => b.ActiveMs);
+            var worked = r.Buckets.Count(b => b.ActiveMs > 0);
             // Average over the buckets with any active time only, so idle days don't pull it down;
             // the check also avoids dividing by zero.
             _active.Set(Fmt.Span(active), worked <= 0 ? "in this view" : $"about {Fmt.Span(active / worked)} a {(unit == 0 ? "day" : unit == 1 ? "week" : "month")} worked");
 
             // A bucket with breaks due shows at least 1 so a 0% bucket is still visible, unlike a
             // bucket with nothing due.
-            _bars.Set([.. r.Item2.Select(b => (b.Label, b.All.Due == 0 ? 0.0 : Math.Max(1, b.All.Pct), b.Tip))], goal, v => v >= goal ? Kit.Good : Kit.Accent);
+            _bars.Set([.. r.Buckets.Select(b => (b.Label, b.All.Due == 0 ? 0.0 : Math.Max(1, b.All.Pct), b.Tip))], goal, v => v >= goal ? Kit.Good : Kit.Accent);
 
             _view.Text = unit == 0 ? "last 21 days" : unit == 1 ? "last 12 weeks" : "last 12 months";
             _kinds.SetRows([.. Enumerable.Range(0, 3).Select(k =>
             {
-                var t = Stats.Sum(r.Item2.Select(b => b.Kinds[k]));
+                var t = Stats.Sum(r.Buckets.Select(b => b.Kinds[k]));
                 return new[] { Kind.Names[k], t.Due.ToString(), t.Taken.ToString(), t.Natural.ToString(), t.Skipped.ToString(), t.Postponed.ToString(), t.Due == 0 ? "–" : $"{t.Pct:0}%" };
             })], emptyText: "Nothing to show yet.");
 
-            var (due, skipped) = r.Item3;
+            var (due, skipped) = r.ByHour;
             // Labels every third hour only, to keep the axis readable; for example, the tooltip
             // for hour 23 reads "23:00 to 00:00".
             _hours.Set([.. Enumerable.Range(0, 24).Select(h => (h % 3 == 0 ? h.ToString("00") : " ", (double)skipped[h], $"{h:00}:00 to {(h + 1) % 24:00}:00: skipped {skipped[h]} of {due[h]}"))], 0, _ => Kit.Watch);

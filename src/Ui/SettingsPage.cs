@@ -194,8 +194,8 @@ public sealed class SettingsPage : PageBase
         s.HotBreakOn = _hotBreak.IsChecked == true;
         s.HotPauseOn = _hotPause.IsChecked == true;
         // Only one letter or digit is accepted; any other entry keeps the key already stored.
-        if (Letter(_keyBreak) is { } letters1) s.HotBreakKey = letters1;
-        if (Letter(_keyPause) is { } letters2) s.HotPauseKey = letters2;
+        if (Letter(_keyBreak) is { } breakKey) s.HotBreakKey = breakKey;
+        if (Letter(_keyPause) is { } pauseKey) s.HotPauseKey = pauseKey;
         s.WeeklySummary = _weekly.IsChecked == true;
         App.Engine.SaveSettings(s);
         // The engine is prompted right after saving, so the new settings take effect without

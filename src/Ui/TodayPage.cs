@@ -109,7 +109,7 @@ public sealed class TodayPage : PageBase
         string day = Fmt.Day(e.Now);
         Load(() => App.Data.BreaksOn(day), rows => _log.SetRows(
             rows.Take(14).Select(r => new[] { Fmt.Local(r.Ts).ToString("HH:mm"), Kind.Names[r.Kind], Outcome.Names[r.Outcome] }).ToList(),
-            (r2, c) => c == 2 ? (Outcome.Kept(rows[r2].Outcome) ? Kit.Good : Outcome.Missed(rows[r2].Outcome) ? Kit.Watch : Kit.Dim) : null,
+            (row, c) => c == 2 ? (Outcome.Kept(rows[row].Outcome) ? Kit.Good : Outcome.Missed(rows[row].Outcome) ? Kit.Watch : Kit.Dim) : null,
             "No breaks have fallen due yet today."));
     }
 
@@ -128,9 +128,9 @@ public sealed class TodayPage : PageBase
         // An infinite time means eye rest is off, so it is left out.
         if (!double.IsInfinity(e.EyeLeftMs)) parts.Add("Eye rest in " + Fmt.Until(e.EyeLeftMs));
         // A negative RestKind means no short or long break is scheduled.
-        int what = e.RestKind;
-        if (what >= 0) parts.Add($"{Kind.Lower[what]} in {Fmt.Until(e.RestLeftMs)}");
-        if (what == 1 && e.Profile.Breaks[2].On)
+        int rest = e.RestKind;
+        if (rest >= 0) parts.Add($"{Kind.Lower[rest]} in {Fmt.Until(e.RestLeftMs)}");
+        if (rest == 1 && e.Profile.Breaks[2].On)
         {
             // LongAfter is clamped to at least 1; e.g. 4 with 1 short done since the last long
             // gives "after 3 short breaks".
