@@ -197,7 +197,7 @@ public sealed class Db : IDisposable
                  r => (r.GetString(0), r.GetInt32(1), r.GetInt32(2), r.GetInt32(3)),
                  ("@f", fromDay), ("@t", toDay ?? "9999"));
 
-    // Per local hour: how many break instants happened and how many of them were missed. Outcome 3 counts in neither.
+    // Per local hour: how many break instants happened and how many of them were missed. A postponement counts in neither.
     public (int[] Total, int[] Missed) ByHour(string fromDay)
     {
         var total = new int[24];
@@ -207,7 +207,7 @@ public sealed class Db : IDisposable
         {
             // Hours outside 0..23 would index past the arrays, so they are skipped rather than
             // thrown on.
-            if (hour is < 0 or > 23 || outcome == 3) continue;
+            if (hour is < 0 or > 23 || outcome == Outcome.Postponed) continue;
             total[hour] += n;
             if (Outcome.Missed(outcome)) missed[hour] += n;
         }

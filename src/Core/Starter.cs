@@ -83,24 +83,24 @@ public static class Starter
         var deadline = new Profile { Name = "Deadline", LongAfter = 4 };
         // Each slot is replaced with a fresh BreakCfg, so any field not set here takes BreakCfg's
         // defaults, not Normal's values.
-        deadline.Breaks[0] = new BreakCfg { IntervalMin = 30, LengthSec = 20, Style = Look.Overlay };
+        deadline.Breaks[Kind.Eye] = new BreakCfg { IntervalMin = 30, LengthSec = 20, Style = Look.Overlay };
         // 75 minutes is the hour and a quarter; 180 seconds is three minutes.
-        deadline.Breaks[1] = new BreakCfg { IntervalMin = 75, LengthSec = 180, Style = Look.Overlay, HeadsUpSec = 30 };
+        deadline.Breaks[Kind.Short] = new BreakCfg { IntervalMin = 75, LengthSec = 180, Style = Look.Overlay, HeadsUpSec = 30 };
         // No IntervalMin is set; how often this break comes is left to LongAfter = 4 on the
         // profile. 600 seconds is ten minutes.
-        deadline.Breaks[2] = new BreakCfg { LengthSec = 600, Style = Look.Full, HeadsUpSec = 30 };
+        deadline.Breaks[Kind.Long] = new BreakCfg { LengthSec = 600, Style = Look.Full, HeadsUpSec = 30 };
 
         // LongAfter = 2 against Deadline's 4, so the contrast carries through to the third break
         // as well.
         var relaxed = new Profile { Name = "Relaxed", LongAfter = 2 };
         // Thirty seconds per short break, against Deadline's twenty.
-        relaxed.Breaks[0] = new BreakCfg { IntervalMin = 20, LengthSec = 30, Style = Look.Overlay };
+        relaxed.Breaks[Kind.Eye] = new BreakCfg { IntervalMin = 20, LengthSec = 30, Style = Look.Overlay };
         // 420 seconds is seven minutes; Strictness.Gentle on this and the next break is what makes
         // them only warn.
-        relaxed.Breaks[1] = new BreakCfg { IntervalMin = 40, LengthSec = 420, Style = Look.Full,
+        relaxed.Breaks[Kind.Short] = new BreakCfg { IntervalMin = 40, LengthSec = 420, Style = Look.Full,
                                             Strictness = Strictness.Gentle, HeadsUpSec = 30 };
         // 1200 seconds is the twenty minute rest.
-        relaxed.Breaks[2] = new BreakCfg { LengthSec = 1200, Style = Look.Full,
+        relaxed.Breaks[Kind.Long] = new BreakCfg { LengthSec = 1200, Style = Look.Full,
                                             Strictness = Strictness.Gentle, HeadsUpSec = 30 };
 
         // Normal first, then Deadline, then Relaxed; Seed saves them in this order.

@@ -47,10 +47,10 @@ public static class BreakUi
     /// </summary>
     public static void Sync(Engine e, bool allowed)
     {
-        // When showing is not allowed, the phase is treated as 0, so everything closes the same
-        // way as when the engine is idle.
-        var phase = allowed ? e.Phase : 0;
-        if (phase == 1)
+        // When showing is not allowed, the phase is treated as Counting, so everything closes the
+        // same way as when the engine is idle.
+        var phase = allowed ? e.Phase : Engine.Counting;
+        if (phase == Engine.HeadsUp)
         {
             // A new Seq means a different upcoming break, so the old card is replaced rather than
             // refreshed with the new break's data.
@@ -59,7 +59,7 @@ public static class BreakUi
         }
         else if (_heads != null) { _heads.Close(); _heads = null; }
 
-        if (phase == 2)
+        if (phase == Engine.Break)
         {
             // Break windows are built once per break Seq; later ticks only refresh them, so the
             // countdown does not flicker or lose state.
@@ -69,13 +69,13 @@ public static class BreakUi
                 _breakSeq = e.Seq;
                 _tipAt = Environment.TickCount64; // keep the first tip on screen a while instead of rotating away at once
                 var style = e.Profile.Breaks[e.Kind].Style;
-                // Style 0 is the corner card; any other style opens one window per monitor, and
-                // style 2 makes those windows opaque ("full" in Showing).
-                if (style == 0) { _card = CornerCard.ForBreak(e); _card.Show(); }
+                // Look.Card is the corner card; any other look opens one window per monitor, and
+                // Look.Full makes those windows opaque ("full" in Showing).
+                if (style == Look.Card) { _card = CornerCard.ForBreak(e); _card.Show(); }
                 else
                 {
                     var monitors = Monitors();
-                    for (int i = 0; i < monitors.Count; i++) { var w = new BreakScreen(e, style == 2, monitors[i], i); Screens.Add(w); w.Show(); }
+                    for (int i = 0; i < monitors.Count; i++) { var w = new BreakScreen(e, style == Look.Full, monitors[i], i); Screens.Add(w); w.Show(); }
                 }
             }
             // on breaks of a minute or longer, rotate the tip every half minute
@@ -216,9 +216,9 @@ public static class BreakUi
             bool asked = false;
             skip = Button("Skip", false, accent, onAccent, ink, line, () =>
             {
-                // A result of 1 means the engine wants confirmation. The next click then passes
+                // NeedsConfirm means the engine wants confirmation. The next click then passes
                 // asked=true and the skip goes through.
-                if (e.Skip(asked) == 1)
+                if (e.Skip(asked) == Engine.NeedsConfirm)
                 {
                     asked = true;
                     Text(skip, "Skip: are you sure?");

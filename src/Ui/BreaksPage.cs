@@ -160,9 +160,9 @@ public sealed class BreaksPage : PageBase
         var on = Kit.Check(Kind.Names[kind] + " on");
         on.IsChecked = b.On;
 
-        var seconds = kind == 0;
+        var seconds = kind == Kind.Eye;
         // For the long break the field holds a count of short breaks (LongAfter), not minutes.
-        var interval = Ux.Input((kind == 2 ? _edit.LongAfter : b.IntervalMin).ToString(), 54);
+        var interval = Ux.Input((kind == Kind.Long ? _edit.LongAfter : b.IntervalMin).ToString(), 54);
         // The eye break edits seconds, the others edit whole minutes; the stored value is always
         // seconds.
         var length = Ux.Input((seconds ? b.LengthSec : Math.Max(1, b.LengthSec / 60)).ToString(), 54);
@@ -173,7 +173,7 @@ public sealed class BreaksPage : PageBase
         _read.Add(() =>
         {
             b.On = on.IsChecked == true;
-            if (kind == 2) _edit.LongAfter = Ux.Int(interval, _edit.LongAfter, 1, 12);
+            if (kind == Kind.Long) _edit.LongAfter = Ux.Int(interval, _edit.LongAfter, 1, 12);
             else b.IntervalMin = Ux.Int(interval, b.IntervalMin, 1, 480);
             // Minute lengths are stored as minutes × 60, so 2 becomes 120 seconds and any odd
             // seconds are lost.
@@ -186,10 +186,10 @@ public sealed class BreaksPage : PageBase
         StackPanel howLong;
         switch (kind)
         {
-            case 0:
+            case Kind.Eye:
                 howLong = Kit.Line_(8, "Every", interval, "minutes of work, look at something far away for", length, "seconds.");
                 break;
-            case 1:
+            case Kind.Short:
                 howLong = Kit.Line_(8, "Every", interval, "minutes of work,", length, "minutes away from the screen.");
                 break;
             default:
@@ -211,10 +211,10 @@ public sealed class BreaksPage : PageBase
         string hint;
         switch (kind)
         {
-            case 0: hint = "The widely recommended 20-20-20 habit: every 20 minutes, look at something about 20 feet away for 20 seconds."; break;
-            case 1: hint = "Stand up, stretch, look away. Taking a short break also restarts the eye-rest timer."; break;
+            case Kind.Eye: hint = "The widely recommended 20-20-20 habit: every 20 minutes, look at something about 20 feet away for 20 seconds."; break;
+            case Kind.Short: hint = "Stand up, stretch, look away. Taking a short break also restarts the eye-rest timer."; break;
             // The extra sentence depends on the short break's state when the page was built.
-            default: hint = "The long break takes the place of the short one when its turn comes." + (_edit.Breaks[1].On ? "" : " With short breaks off, every break on that timer is a long one."); break;
+            default: hint = "The long break takes the place of the short one when its turn comes." + (_edit.Breaks[Kind.Short].On ? "" : " With short breaks off, every break on that timer is a long one."); break;
         }
         return Kit.Titled(Kind.Names[kind], Kit.Stack(12, body, Kit.T(hint, 12, Kit.Faint, italic: true)));
     }

@@ -64,8 +64,8 @@ public sealed class TodayPage : PageBase
         _now.Text = App.Describe();
         _detail.Text = Detail(e);
         ((System.Windows.Controls.TextBlock)_pause.Child).Text = e.Paused ? "Resume now" : "Pause for 30 minutes";
-        // Phase 2 is the break screen, during which a new break cannot be started.
-        _break.IsEnabled = e.Phase != 2;
+        // While a break is on screen a new break cannot be started.
+        _break.IsEnabled = e.Phase != Engine.Break;
         _break.Opacity = _break.IsEnabled ? 1 : 0.5;
         _skip.IsEnabled = !e.Paused;
 
@@ -120,9 +120,9 @@ public sealed class TodayPage : PageBase
     private static string Detail(Engine e)
     {
         if (e.Paused) return "Timers and reminders are paused. Nothing is counted until you resume.";
-        if (e.OffHours && e.Phase != 2)
+        if (e.OffHours && e.Phase != Engine.Break)
             return $"Blink runs {Fmt.Clock(e.Cfg.FromMin)} to {Fmt.Clock(e.Cfg.ToMin)} on the days you chose. Nothing is counted now.";
-        if (e.Phase == 2)
+        if (e.Phase == Engine.Break)
             return e.BreakBusy ? "The countdown is waiting for you to stop typing and moving the mouse." : "Away from the screen until the countdown ends.";
         var parts = new List<string>();
         // An infinite time means eye rest is off, so it is left out.
@@ -130,7 +130,7 @@ public sealed class TodayPage : PageBase
         // A negative RestKind means no short or long break is scheduled.
         int rest = e.RestKind;
         if (rest >= 0) parts.Add($"{Kind.Lower[rest]} in {Fmt.Until(e.RestLeftMs)}");
-        if (rest == 1 && e.Profile.Breaks[2].On)
+        if (rest == Kind.Short && e.Profile.Breaks[Kind.Long].On)
         {
             // LongAfter is clamped to at least 1; e.g. 4 with 1 short done since the last long
             // gives "after 3 short breaks".

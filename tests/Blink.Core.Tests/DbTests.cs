@@ -35,10 +35,10 @@ public class DbTests
         Assert.True(p.Id > 0);
         Assert.DoesNotContain(p.Id, seeded);
         p.Name = "Deep focus";
-        p.Breaks[1].LengthSec = 99;
+        p.Breaks[Kind.Short].LengthSec = 99;
         box.Db.SaveProfile(p);
         var stored = box.Db.Profiles().Single(x => x.Id == p.Id);
-        Assert.Equal(("Deep focus", 99), (stored.Name, stored.Breaks[1].LengthSec));
+        Assert.Equal(("Deep focus", 99), (stored.Name, stored.Breaks[Kind.Short].LengthSec));
         Assert.Equal(4, box.Db.Profiles().Count);
         p.Breaks = p.Breaks[..1];                                // a stored profile must read back with three breaks
         box.Db.SaveProfile(p);
