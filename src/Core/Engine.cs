@@ -482,7 +482,7 @@ public sealed class Engine : IDisposable
     private void Daily(DateTime now, long tick)
     {
         foreach (var r in Reminders)
-            if (r.On && (_remWork.GetValueOrDefault(r.Id)) >= Math.Max(1, r.IntervalMin) * 60_000.0)
+            if (r.On && _remWork.GetValueOrDefault(r.Id) >= Math.Max(1, r.IntervalMin) * 60_000.0)
             {
                 _remWork[r.Id] = 0;
                 Toast("Reminder", r.Text);

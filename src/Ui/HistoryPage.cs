@@ -124,7 +124,7 @@ public sealed class HistoryPage : PageBase
             var (due, skipped) = r.ByHour;
             // Labels every third hour only, to keep the axis readable; for example, the tooltip
             // for hour 23 reads "23:00 to 00:00".
-            _hours.Set([.. Enumerable.Range(0, 24).Select(h => (h % 3 == 0 ? h.ToString("00") : " ", (double)skipped[h], $"{h:00}:00 to {(h + 1) % 24:00}:00: skipped {skipped[h]} of {due[h]}"))], 0, _ => Kit.Watch);
+            _hours.Set([.. Enumerable.Range(0, 24).Select(h => (h % 3 == 0 ? h.ToString("00") : " ", skipped[h], $"{h:00}:00 to {(h + 1) % 24:00}:00: skipped {skipped[h]} of {due[h]}"))], 0, _ => Kit.Watch);
             // Top three hours by skips, ties going to the earlier hour, then listed in clock order
             // for the note.
             var worst = Enumerable.Range(0, 24).Where(h => skipped[h] > 0).OrderByDescending(h => skipped[h]).ThenBy(h => h).Take(3).OrderBy(h => h).ToList();

@@ -87,18 +87,16 @@ public sealed class RemindersPage : PageBase
             _list.Children.Add(Kit.T("No reminders yet.", 12.5, Kit.Faint));
         foreach (var r in items)
         {
-            // Local copy captured by the handlers below.
-            var item = r;
             var on = new Chip(r.On ? "On" : "Off", r.On) { Margin = new System.Windows.Thickness(0, 0, 12, 0), VerticalAlignment = System.Windows.VerticalAlignment.Center };
-            on.Toggled += () => { item.On = on.On; App.Data.SaveReminder(item); Changed(); };
+            on.Toggled += () => { r.On = on.On; App.Data.SaveReminder(r); Changed(); };
             var acts = Kit.Line_(14, Kit.Link("Edit", () =>
             {
-                var d = new ReminderDialog(item);
+                var d = new ReminderDialog(r);
                 d.ShowDialog();
                 if (d.Result == null) return;
                 App.Data.SaveReminder(d.Result);
                 Changed();
-            }), Kit.Link("Delete", () => { App.Data.DeleteReminder(item.Id); Changed(); }));
+            }), Kit.Link("Delete", () => { App.Data.DeleteReminder(r.Id); Changed(); }));
             var row = new System.Windows.Controls.DockPanel();
             row.Margin = new System.Windows.Thickness(0, 0, 0, 10);
             System.Windows.Controls.DockPanel.SetDock(on, System.Windows.Controls.Dock.Left);

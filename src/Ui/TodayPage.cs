@@ -91,7 +91,7 @@ public sealed class TodayPage : PageBase
         _skipped.Set(sum.Skipped.ToString(), "today", sum.Skipped > 0 ? Kit.Watch : null);
         _stretch.Set(Fmt.Span(e.LongestMs), e.StretchMs >= 60000 ? $"current: {Fmt.Span(e.StretchMs)}" : "without a break");
         // LimitMin is in minutes; times 60000 gives ms, so 480 minutes is 28,800,000 ms.
-        _active.Set(Fmt.Span(e.ActiveTodayMs), e.Cfg.LimitOn ? $"limit " + Fmt.Span(e.Cfg.LimitMin * 60000.0) : "at the keyboard or mouse",
+        _active.Set(Fmt.Span(e.ActiveTodayMs), e.Cfg.LimitOn ? "limit " + Fmt.Span(e.Cfg.LimitMin * 60000.0) : "at the keyboard or mouse",
             e.Cfg.LimitOn && e.ActiveTodayMs >= e.Cfg.LimitMin * 60000.0 ? Kit.Watch : null);
         // One row for each of the three break kinds, indexed 0 to 2 in Kind.Names and
         // Profile.Breaks.
