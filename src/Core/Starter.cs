@@ -14,8 +14,8 @@ namespace Blink.Core;
 public static class Starter
 {
     /// <summary>
-    /// Group takes one of the Kind values, which decides whether a text is offered for small, long
-    /// or rest breaks. Entries are saved in the order listed here.
+    /// Group takes one of the Kind values, which decides whether a text is offered for eye rests
+    /// (Eye) or for the longer breaks (Short and Long). Entries are saved in the order listed here.
     /// </summary>
     static readonly (int Group, string Art, string Text)[] Suggestions =
     {

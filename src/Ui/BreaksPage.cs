@@ -72,7 +72,7 @@ public sealed class BreaksPage : PageBase
             // Pending edits are read first, so the copy includes fields not yet saved.
             Read();
             var p = _edit.Clone();
-            // An Id of 0 is presumably saved as a new row, not as an overwrite of the source.
+            // An Id of 0 is saved as a new row, not as an overwrite of the source.
             p.Id = 0;
             p.Name = name;
             App.Data.SaveProfile(p);

@@ -32,7 +32,7 @@ public sealed class SuggestionDialog : Dialog
         picker = new Picker(Kit.Brush("#FFFFFF", "#1F262C"), () =>
         {
             var all = Art.All.ToList();
-            // A file not found in Art.All gives index -1, which is raised to 0, so the first
+            // A key not found in Art.All gives index -1, which is raised to 0, so the first
             // picture is shown as selected.
             picker.SetOptions(all.Select(a => (a.Label, (System.Windows.Media.Brush?)null)), Math.Max(0, all.FindIndex(a => a.Key == art)));
         });
